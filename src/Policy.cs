@@ -133,7 +133,7 @@ namespace PolicyFramework
             PolicyControlValue pcv = null;
 
             // Find a policy resource type for the passed reference...
-            if (resourceManager.GetTypeForResource(policyReference.Name) != PolicyResourceType.Unknown)
+            if (resourceManager.GetTypeForResource(policyReference.Name) != PolicyResourceType.None)
             {
                 // The resource manager will create the instance for us.
                 PolicyResource pr = resourceManager.CreateInstance(policyReference.Name);

@@ -1,0 +1,9 @@
+namespace BusinessObjects
+{
+    public enum PolicyState
+    {
+        New,
+        Read,
+        ReadAndEdit,
+    }
+}

@@ -1,0 +1,9 @@
+namespace BusinessObjects
+{
+    public class PolicyVO
+    {
+        public PolicyMetaDataVO PolicyMetaDataVO { get; set; }
+
+        public string PolicyXML { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace BusinessObjects
+{
+    public class ServerRefVO
+    {
+        public string ServerName { get; set; }
+    }
+}
