@@ -51,8 +51,8 @@ namespace PolicyFramework
         }
 
         /// <summary>
-        /// Dropping the last usage also reports Include with value true, the same value as adding
-        /// the first.
+        /// Dropping the last usage reports Include with value false, as the group is then no longer
+        /// included.
         /// </summary>
         internal List<PolicyControlValue> RemoveUsageRef(Guid fguId)
         {
@@ -64,7 +64,7 @@ namespace PolicyFramework
                 if (this.usageRefs.Count == 0)
                 {
                     newVal = new PolicyControlValue(ResourceIdentity, PolicyControlValueType.Include);
-                    newVal.SetValue(true);
+                    newVal.SetValue(false);
                     changedItems.Add(newVal);
                 }
             }

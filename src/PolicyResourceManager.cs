@@ -623,8 +623,6 @@ namespace PolicyFramework
             // group is still reachable through it.
             fgu.GroupForUsage.RemoveUsageRef(fgu.Id);
             DeleteSimpleResource(fgu.Id);
-            // This expects pcv to identify a label group; GetPolicyLabelGroup throws otherwise.
-            RemoveUsageReferences(pcv);
         }
 
         //--------------------------------------------------------------------------------------
@@ -639,6 +637,8 @@ namespace PolicyFramework
         {
             // Delete the policy labels used in the group, and unregister the group
             RemoveMemberLabels(gl);
+            // The last group of its name is replaced first, so that its usages have a group to move to
+            if (GetResources(gl.Name).Count == 1) InitializeNewInstance(gl.Name);
             // First remove all references to the group, then remove the actual group
             RemoveUsageReferences(pcv);
             DeleteSimpleResource(gl.Id);
