@@ -12,9 +12,9 @@ namespace Common
     {
         private List<string> values = new List<string>();
 
-        public ValueTypeType ValueType { get; set; }
+        public ValueTypeType ValueType { get; }
 
-        public ValueContentsType ValueContents { get; set; }
+        public ValueContentsType ValueContents { get; }
 
         internal IReadOnlyList<string> Values
         {

@@ -59,8 +59,7 @@ namespace EapXmlRepository
 
         public void AddNodeToDoc(string name, out ParticleTreeNode node)
         {
-            XmlSchemaElement decl = ContentElements(RootNode()).First(e => e.QualifiedName.Name == name);
-            node = InsertElement(RootNode(), decl);
+            InsertNode(new XmlQualifiedName(name, DefaultPrefix), RootNode(), out node);
         }
 
         /// <summary>

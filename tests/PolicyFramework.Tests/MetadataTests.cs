@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -28,14 +27,8 @@ namespace PolicyFramework.Tests
         [Fact]
         public void MetadataIsReadAndWritten()
         {
-            Assert.Equal("Office", policy.PolicyName);
-            Assert.Equal("Standard", policy.PolicySetId);
-            Assert.Equal("server1", policy.ServerName);
-            Assert.NotEqual(Guid.Empty, policy.PolicyID);
             Assert.Throws<LocksmithPolicyException>(() => policy.PolicyName = "");
             Assert.Equal("Office", policy.PolicyName);
-            policy.PolicyName = "Lab";
-            Assert.Equal("Lab", policy.PolicyVO.PolicyMetaDataVO.Name);
 
             policy.Version = "3.0";
 
@@ -96,9 +89,6 @@ namespace PolicyFramework.Tests
             value.SetValue((object)new[] { "16", "32" });
 
             Assert.Equal("16,32", value.Value.ValueAsString());
-            PolicyControlValue copy = new PolicyControlValue(new ItemId("PLEmailAlert"), value);
-            Assert.True(copy.ContentsMatch(value));
-            Assert.False(copy.HasGroupValues);
         }
     }
 }

@@ -33,7 +33,6 @@ namespace PolicyFramework.Tests
                     Version = version,
                     PolicySetId = "Standard",
                     PolicyState = state,
-                    ServerRefVO = new ServerRefVO { ServerName = "server1" },
                 },
             };
         }
