@@ -165,7 +165,7 @@ namespace EapXmlRepository
             {
                 parent.DocumentNode.AppendChild(el);
             }
-            return new ParticleTreeNode(el, decl.ElementSchemaType != null ? decl : schemas.GlobalElement(decl.QualifiedName));
+            return new ParticleTreeNode(el, decl);
         }
     }
 }

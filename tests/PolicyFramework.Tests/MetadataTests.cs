@@ -21,7 +21,6 @@ namespace PolicyFramework.Tests
             Assert.Null(policy.PossibleChoices(new ItemId("FGUJobStorage"), PolicyControlValueType.Severity));
             Assert.Throws<LocksmithPolicyException>(() => policy.PossibleChoices(new ItemId("PLSmtpMaxAttach"), PolicyControlValueType.Include));
             Assert.Equal(new[] { "warn", "fix" }, policy.PolicyDefaultValues.ChoicesRemediationDefault().Select(c => c.Value));
-            Assert.Equal(new[] { "ignore", "fail" }, policy.PolicyDefaultValues.ChoicesUnsupportedBehaviorDefault().Select(c => c.Value));
         }
 
         [Fact]

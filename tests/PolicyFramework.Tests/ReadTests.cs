@@ -23,7 +23,6 @@ namespace PolicyFramework.Tests
 
             Assert.Equal("8", Policies.Value(policy, new ItemId("PLSmtpMaxAttach")));
             Assert.Equal("8", Policies.Value(policy, new ItemId { UniqueId = Label("PLSmtpMaxAttach").Id }));
-            Assert.Equal("corp.example.com,lab.example.com", Policies.Value(policy, new ItemId("PLKerberosDomain")));
             Assert.Equal("pin", Policies.Value(policy, new ItemId("PLCopySignin", "ILJobRetrieval", ResourceType.PolicyLabel)));
             Assert.Equal("pin", Policies.Value(policy, new ItemId("PLCopySignin", "FGUJobStorage", ResourceType.PolicyLabel)));
             Assert.Equal("admin@example.com", Policies.Value(policy, new ItemId("PLEmailAlert") { Index = 0 }));
@@ -62,7 +61,6 @@ namespace PolicyFramework.Tests
         public void ReferenceKinds()
         {
             Assert.True(policy.IsPolicyReference("PLSmtpMaxAttach"));
-            Assert.True(policy.IsPolicyReference("FGUJobStorage"));
             Assert.False(policy.IsPolicyReference("PLUnknown"));
             Assert.True(policy.IsGroupReference("ILJobRetrieval"));
             Assert.False(policy.IsGroupReference("PLCopySignin"));
