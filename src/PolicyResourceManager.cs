@@ -912,6 +912,8 @@ namespace PolicyFramework
 
                 case ItemIdType.Guid | ItemIdType.Name:
                 case ItemIdType.Guid | ItemIdType.Name | ItemIdType.Usage:
+                case ItemIdType.Guid | ItemIdType.Name | ItemIdType.Index:
+                case ItemIdType.Guid | ItemIdType.Name | ItemIdType.Index | ItemIdType.Usage:
                     reslab = GetGuidResource(itemId);
                     break;
                 default:
@@ -987,6 +989,8 @@ namespace PolicyFramework
 
                 case ItemIdType.Guid | ItemIdType.Name:
                 case ItemIdType.Guid | ItemIdType.Name | ItemIdType.Usage:
+                case ItemIdType.Guid | ItemIdType.Name | ItemIdType.Index:
+                case ItemIdType.Guid | ItemIdType.Name | ItemIdType.Index | ItemIdType.Usage:
                     reslab = new List<PolicyResource>();
                     reslab.Add(GetGuidResource(itemId));
                     retIds.Add(itemId);

@@ -39,6 +39,18 @@ namespace PolicyFramework.Tests
         }
 
         [Fact]
+        public void ASettingAddressedByIndexIsSetAndRead()
+        {
+            policy.CreateNewInstance(new ItemId("PLEmailAlert"));
+            Policies.SetAndFinalize(policy, new ItemId("PLEmailAlert") { Index = 1 }, PolicyControlValueType.Value, "ops@example.com");
+
+            Policy reopened = Policies.Open(policy.PolicyXml);
+            Assert.Equal("ops@example.com", Policies.Value(reopened, new ItemId("PLEmailAlert") { Index = 1 }));
+            ItemId member = new ItemId("PLCopySignin", "FGUJobStorage", ResourceType.PolicyLabel) { Index = 0 };
+            Assert.True(reopened.GetControlValue(member, PolicyControlValueType.Include).Value.ValueAsBool());
+        }
+
+        [Fact]
         public void InstancesAreDeletedAndTheXmlStillOpens()
         {
             PolicyControlValue alert = policy.CreateNewInstance(new ItemId("PLEmailAlert"));
