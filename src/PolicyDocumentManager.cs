@@ -1267,8 +1267,11 @@ namespace PolicyFramework
         internal void UpdateXmlGroupDisplayName(PolicyLabelGroup group)
         {
             // The display name is written through the group's own navigator, which is then moved
-            // back so later calls start from the group element.
-            group.ResourceNavigator.MoveToChild(DisplayNameElement, this.policyUri);
+            // back so later calls start from the group element. A group without one is refused.
+            if (!group.ResourceNavigator.MoveToChild(DisplayNameElement, this.policyUri))
+            {
+                throw LocksmithPolicyException.CreateAndProcessPolicyException(PolicyLabelGroup.DisplayNameNotFound);
+            }
             group.ResourceNavigator.SetValue(group.DisplayName);
             group.ResourceNavigator.MoveToParent();
         }

@@ -15,7 +15,7 @@ namespace PolicyFramework
         private const string UnresolvableLabelError = "Policy label reference not found in instances.  Check policy document.";
         private const string AmbiguousLabelResolveError = "Multiple policy label reference found.";
         private const string ControllingLabelNotFound = "Controlling label for group not found.  policy is corrupt.";
-        private const string DisplayNameNotFound = "Display name element not found. Policy is corrupt.";
+        internal const string DisplayNameNotFound = "Display name element not found. Policy is corrupt.";
        
         internal string ControllingLabelName { get; set; }
 

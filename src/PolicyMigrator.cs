@@ -512,9 +512,9 @@ namespace PolicyFramework
         {
             LocksmithLog.ServiceLogger.Debug(string.Format("Policy Version {0}", policy.Version));
             LocksmithLog.ServiceLogger.Debug(string.Format("Current Version {0}", LatestVersion));
-            // System.Version needs at least major and minor components and throws on text such as
-            // "0" or "1". Only dotted versions parse here.
-            var policyVersion = new Version(policy.Version);
+            // System.Version needs at least major and minor components, so a single-number version
+            // such as "0" or "1" is read as that number with a zero minor.
+            var policyVersion = new Version(policy.Version.Contains(".") ? policy.Version : policy.Version + ".0");
             var currentVersion = new Version(LatestVersion);
             // Only a strictly older policy is checked. An equal or newer version returns false
             // without reading the label.

@@ -190,8 +190,8 @@ namespace PolicyFramework
             ItemMetaData rootMetaData;
             identityByName.TryGetValue(root.Name, out rootMetaData);
             // A group item's children are not listed, so a group root returns an empty list and
-            // nested groups are not expanded.
-            if (rootMetaData.ItemType == InterfaceItemType.GroupItem)
+            // nested groups are not expanded. A name not in the display document has no children.
+            if (rootMetaData == null || rootMetaData.ItemType == InterfaceItemType.GroupItem)
             {
                 return;
             }

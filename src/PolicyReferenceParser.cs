@@ -103,8 +103,8 @@ namespace PolicyFramework
 			{
 				metaData = InitDisplayedMetaDataValues(n.CreateNavigator());
 				// A display item also named in the policy types document was already added in the
-				// first loop, so Add here throws on that duplicate key.
-				metaDataList.Add(metaData.DisplayItemId.Name, metaData);
+				// first loop, so it is not added again.
+				metaDataList.TryAdd(metaData.DisplayItemId.Name, metaData);
 			}
 			return metaDataList;
 		}

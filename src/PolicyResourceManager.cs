@@ -1098,8 +1098,6 @@ namespace PolicyFramework
                 {
                     pg = res as PolicyLabelGroup;
                     newid.UniqueId = pg.Id;
-                    // A null member from GetGroupMember is added to the list as is; only the
-                    // single-item lookup checks for null.
                     reslab.Add(pg.GetGroupMember(itemId.Name));
                 }
                 else if (res is FeatureGroupUsage)
@@ -1112,6 +1110,12 @@ namespace PolicyFramework
                 // An id is added even for resources that are neither group nor usage, so retIds
                 // may be longer than the result list.
                 retIds.Add(newid);
+            }
+            // A name that is not a member of the group is refused, as in the single-item lookup.
+            if (reslab.Contains(null))
+            {
+                String theErr = String.Format("{0}: {1}", InvalidIdentityItem, itemId.Name);
+                throw LocksmithPolicyException.CreateAndProcessPolicyException(theErr);
             }
             return reslab;
         }

@@ -20,10 +20,15 @@ namespace PolicyFramework.Tests
 
         public DisplayTests()
         {
+            references = References(xml => xml);
+        }
+
+        private static PolicyReferenceManager References(Func<string, string> edit)
+        {
             string data = Path.Combine(AppContext.BaseDirectory, "PolicyData");
             EapXmlDocument display = new EapXmlDocument();
-            display.LoadAndValidateStrings(File.ReadAllText(Path.Combine(data, "Standard", "Display.xml")), File.ReadAllText(Path.Combine(data, "Display.xsd")), PolicyMgr.GetCommonSchema());
-            references = new PolicyReferenceManager(display, "Standard");
+            display.LoadAndValidateStrings(edit(File.ReadAllText(Path.Combine(data, "Standard", "Display.xml"))), File.ReadAllText(Path.Combine(data, "Display.xsd")), PolicyMgr.GetCommonSchema());
+            return new PolicyReferenceManager(display, "Standard");
         }
 
         private static string[] Names(System.Collections.Generic.IEnumerable<ItemId> ids)
@@ -60,6 +65,11 @@ namespace PolicyFramework.Tests
             Assert.Equal("CategoryNetwork", parent.DisplayItemId.Name);
             Assert.False(references.GetParentData(Root, out parent));
             Assert.False(references.GetParentData(new ItemId("PLEmailAlert"), out parent));
+
+            // A display-typed item that shares a policy setting's name is indexed once.
+            string smtp = "lscommon:Name=\"PLSmtpMaxAttach\" lscommon:ResourceType=";
+            PolicyReferenceManager shared = References(xml => xml.Replace("<lscommon:ItemIdentity " + smtp + "\"PolicyLabel\"", "<lscommon:ItemIdentity " + smtp + "\"display\""));
+            Assert.True(shared.GetMetaData(new ItemId("PLSmtpMaxAttach")).IsReadOnly);
         }
 
         [Fact]

@@ -61,6 +61,7 @@ namespace PolicyFramework.Tests
             Policies.SetAndFinalize(policy, creator, PolicyControlValueType.Include, true);
 
             Assert.True(PolicyMigrator.IsSymantecUpgradeRequired(Policies.Open(policy.PolicyXml, version: "2.1.0")));
+            Assert.True(PolicyMigrator.IsSymantecUpgradeRequired(Policies.Open(policy.PolicyXml, version: "1")));
             Assert.False(PolicyMigrator.IsSymantecUpgradeRequired(Policies.Open(policy.PolicyXml)));
             Policies.SetAndFinalize(policy, creator, PolicyControlValueType.Value, "internal");
             Assert.False(PolicyMigrator.IsSymantecUpgradeRequired(Policies.Open(policy.PolicyXml, version: "2.1.0")));
