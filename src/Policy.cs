@@ -818,7 +818,7 @@ namespace PolicyFramework
                 // The attribute is written only when the default prefix maps to a namespace and
                 // the attribute already exists; otherwise only the metadata changes.
                 string PolDocName = PolicyDoc.NsMgr.LookupNamespace(PolicyDoc.DefaultPrefix);
-                if (!String.IsNullOrEmpty(PolDocName) && nav.MoveToAttribute("PolicyVersion", PolDocName))
+                if (!String.IsNullOrEmpty(PolDocName) && nav.MoveToAttribute(PolicyDocumentManager.PolicyVersionAttribute, PolDocName))
                 {
                     nav.SetValue(value);
                 }

@@ -39,7 +39,7 @@ namespace PolicyFramework
 
             // first look in the document for the requested resource,
             // then fall back to the policy default.
-            if (!docMan.HasChoicesReference(name, "RemediationChoicesRef", out cr))
+            if (!docMan.HasChoicesReference(name, PolicyDocumentManager.RemediationChoicesRefElement, out cr))
                 cr = this.RemediationChoicesRef;
 
             return cr;
@@ -51,7 +51,7 @@ namespace PolicyFramework
 
             // first look in the document for the requested resource,
             // then fall back to the policy default.
-            if (!docMan.HasChoicesReference(name, "SeverityChoicesRef", out cr))
+            if (!docMan.HasChoicesReference(name, PolicyDocumentManager.SeverityChoicesRefElement, out cr))
                 cr = this.SeverityChoicesRef;
 
             return cr;
@@ -63,7 +63,7 @@ namespace PolicyFramework
 
             // first look in the document for the requested resource,
             // then fall back to the policy default.
-            if (!docMan.HasChoicesReference(name, "UnsupportedBehaviorChoicesRef", out cr))
+            if (!docMan.HasChoicesReference(name, PolicyDocumentManager.UnsupportedBehaviorChoicesRefElement, out cr))
                 cr = this.UnsupportedBehaviorChoicesRef;
 
             return cr;
@@ -75,7 +75,7 @@ namespace PolicyFramework
 
             // first look in the document for the requested resource,
             // then fall back to the policy default.
-            if (!docMan.HasChoicesReference(name, "ValueChoicesRef", out cr))
+            if (!docMan.HasChoicesReference(name, PolicyDocumentManager.ValueChoicesRefElement, out cr))
                 cr = this.ValueChoicesRef;
 
             return cr;

@@ -303,7 +303,7 @@ namespace PolicyFramework
 
             if (typeElement == null)
             {
-                string error = string.Format("{0}: {1}", "Requested label resource does not exist in policy", name);
+                string error = string.Format("{0}: {1}", PolicyResourceManager.InvalidPolicyResourceId, name);
                 throw LocksmithPolicyException.CreateAndProcessPolicyException(error);
             }
 
@@ -1086,7 +1086,7 @@ namespace PolicyFramework
                     this.WriteLabelValue(val.Value, val.ResourceNavigator);
                     break;
                 default:
-                    throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                    throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
             }
         }
 
@@ -1222,7 +1222,7 @@ namespace PolicyFramework
                         label.Value = this.ParseLabelValue(label.ResourceNavigator);
                         break;
                     default:
-                        throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                        throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
                 }
             }
             catch (XPathException xpe)
@@ -1300,7 +1300,7 @@ namespace PolicyFramework
                     usage.GroupForUsage = resMan.GetPolicyLabelGroup(guidVal);
                     break;
                 default:
-                    throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                    throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
             }
         }
 
@@ -1594,7 +1594,7 @@ namespace PolicyFramework
 
             if (typeEl == null)
             {
-                string error = string.Format("{0}: {1}", "Requested label resource does not exist in policy", refName);
+                string error = string.Format("{0}: {1}", PolicyResourceManager.InvalidPolicyResourceId, refName);
                 throw LocksmithPolicyException.CreateAndProcessPolicyException(error);
             }
 
@@ -1624,7 +1624,7 @@ namespace PolicyFramework
             }
             else
             {
-                string error = string.Format("{0}: {1}", "Requested label resource does not exist in policy", typeEl.LocalName);
+                string error = string.Format("{0}: {1}", PolicyResourceManager.InvalidPolicyResourceId, typeEl.LocalName);
                 throw LocksmithPolicyException.CreateAndProcessPolicyException(error);
             }
 
@@ -1649,7 +1649,7 @@ namespace PolicyFramework
 
             if (typeEl == null)
             {
-                error = string.Format("{0}: {1}", "Requested label resource does not exist in policy", refName);
+                error = string.Format("{0}: {1}", PolicyResourceManager.InvalidPolicyResourceId, refName);
                 throw LocksmithPolicyException.CreateAndProcessPolicyException(error);
             }
 
@@ -1670,7 +1670,7 @@ namespace PolicyFramework
                 return this.CreateFromTypeFeatureGroupUsage(typeEl, resMan);
             }
 
-            error = string.Format("{0}: {1}", "Requested label resource does not exist in policy", typeEl.LocalName);
+            error = string.Format("{0}: {1}", PolicyResourceManager.InvalidPolicyResourceId, typeEl.LocalName);
             throw LocksmithPolicyException.CreateAndProcessPolicyException(error);
         }
 
@@ -1787,7 +1787,7 @@ namespace PolicyFramework
             XPathNavigator typeNav = this.GetTypeElement(name);
             if (typeNav == null)
             {
-                string error = string.Format("{0}: {1}", "Requested label resource does not exist in policy", name);
+                string error = string.Format("{0}: {1}", PolicyResourceManager.InvalidPolicyResourceId, name);
                 throw LocksmithPolicyException.CreateAndProcessPolicyException(error);
             }
 

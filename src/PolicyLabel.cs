@@ -173,7 +173,7 @@ namespace PolicyFramework
                     }
                 default:
                     {
-                        throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                        throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
                     }
             }
             return pcVal;
@@ -219,7 +219,7 @@ namespace PolicyFramework
                     }
                 default:
                     {
-                        throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                        throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
                     }
             }
         }

@@ -132,7 +132,7 @@ namespace PolicyFramework
                     }
                 default:
                     {
-                        throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                        throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
                     }
             }
             return rval;
@@ -174,7 +174,7 @@ namespace PolicyFramework
                 case PolicyControlValueType.Value:
                 default:
                     {
-                        throw LocksmithPolicyException.CreateAndProcessPolicyException("Invalid type for operation.");
+                        throw LocksmithPolicyException.CreateAndProcessPolicyException(Policy.InvalidType);
                     }
             }
             if (changedItems.Count > 0)

@@ -213,7 +213,7 @@ namespace PolicyFramework
         /// </summary>
         private static string LabelValueXPath(string name, string prefix, XPathBuilder builder)
         {
-            var labelValueXPath = builder.QualifiedXPathRecursiveDescendant(true, "PolicyLabel")
+            var labelValueXPath = builder.QualifiedXPathRecursiveDescendant(true, PolicyDocumentManager.PolicyLabelElement)
                                   + builder.ElementSearchString(prefix, true, name, "Name")
                                   + builder.QualifiedXPath(LocksmithXml.CommonPrefix, true,
                                                            "LabelValue");

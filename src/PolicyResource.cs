@@ -92,7 +92,7 @@ namespace PolicyFramework
                 // Only Remediation, Severity, UnsupportedBehavior and Value carry choices;
                 // Include, Valid, Active and None reach this branch, which logs and throws.
                 default:
-                    throw LocksmithPolicyException.CreateAndProcessPolicyException("Requested value does not have choices.");
+                    throw LocksmithPolicyException.CreateAndProcessPolicyException(PolicyDefaults.UnknownChoicesError);
             }
 
             return retChoices;
