@@ -16,7 +16,7 @@ namespace PolicyFramework
         {
             // Wraps the original exception as the inner exception, keeping its stack trace after
             // logging.
-            LocksmithLog.DataLogger.Error((object)e.Message, e);
+            LocksmithLog.DataLogger.Error(e.Message, e);
             return (new LocksmithPolicyException(e.Message, e));
         }
 
@@ -24,7 +24,7 @@ namespace PolicyFramework
         {
             // Process the exception to the log as well
             LocksmithPolicyException lpe = new LocksmithPolicyException(": " + msg);
-            LocksmithLog.DataLogger.Error((object)lpe.Message, lpe);
+            LocksmithLog.DataLogger.Error(lpe.Message, lpe);
             return (lpe);
         }
     }

@@ -257,7 +257,7 @@ namespace PolicyFramework
         {
             // Stored as lower-case text, and the getters parse it back ignoring case, so a round
             // trip returns the same member.
-            labelValue = new LabelValue((object)sev.ToString().ToLower(), ValueContentsType.Value, ValueTypeType.String);
+            labelValue = new LabelValue(sev.ToString().ToLower(), ValueContentsType.Value, ValueTypeType.String);
         }
 
         private void SetSeverityValue(object contents)
@@ -280,7 +280,7 @@ namespace PolicyFramework
 
         private void SetSeverityValue(SeverityType sev)
         {
-            labelValue = new LabelValue((object)sev.ToString().ToLower(), ValueContentsType.Value, ValueTypeType.String);
+            labelValue = new LabelValue(sev.ToString().ToLower(), ValueContentsType.Value, ValueTypeType.String);
         }
 
         private void SetUnsupportedBehaviorValue(object contents)
@@ -308,10 +308,9 @@ namespace PolicyFramework
         /// </summary>
         private void SetUnsupportedBehaviorValue(UnsupportedBehaviorType ub)
         {
-            string val = null;
-            val = ub.ToString().ToLowerInvariant();
+            string val = ub.ToString().ToLowerInvariant();
 
-            labelValue = new LabelValue((object)val, ValueContentsType.Value, ValueTypeType.String);
+            labelValue = new LabelValue(val, ValueContentsType.Value, ValueTypeType.String);
         }
 
         /// <summary>

@@ -140,8 +140,7 @@ namespace PolicyFramework
         
         private PolicyControlValue GetLabelGroupValue(PolicyControlValueType type)
         {
-            PolicyControlValue pcVal = null;
-            pcVal = new PolicyControlValue(this.ResourceIdentity, type);
+            PolicyControlValue pcVal = new PolicyControlValue(this.ResourceIdentity, type);
             pcVal.Value = new LabelValue(this.displayName, ValueContentsType.Display, ValueTypeType.String);
             return pcVal;
         }

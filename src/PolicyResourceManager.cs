@@ -679,7 +679,7 @@ namespace PolicyFramework
             List<PolicyResource> thelabcol = GetResources(pl.Name);
             if (thelabcol.Count == 0)
             {
-                ItemId newId = this.CreateInstance(pl.Name).ResourceIdentity;
+                this.CreateInstance(pl.Name);
             }
         }
 

@@ -14,7 +14,7 @@ namespace Common
         {
             // Process the exception to the log as well
             LocksmithValueException lve = new LocksmithValueException(": " + msg);
-            LocksmithLog.DataLogger.Error((object)lve.Message, lve);
+            LocksmithLog.DataLogger.Error(lve.Message, lve);
             return (lve);
         }
     }
