@@ -817,8 +817,8 @@ namespace PolicyFramework
                 XPathNavigator nav = PolicyDoc.DocumentElement.CreateNavigator();
                 // The attribute is written only when the default prefix maps to a namespace and
                 // the attribute already exists; otherwise only the metadata changes.
-                string PolDocName = PolicyDoc.NsMgr.LookupNamespace(PolicyDoc.DefaultPrefix);
-                if (!String.IsNullOrEmpty(PolDocName) && nav.MoveToAttribute(PolicyDocumentManager.PolicyVersionAttribute, PolDocName))
+                string policyNamespace = PolicyDoc.NsMgr.LookupNamespace(PolicyDoc.DefaultPrefix);
+                if (!String.IsNullOrEmpty(policyNamespace) && nav.MoveToAttribute(PolicyDocumentManager.PolicyVersionAttribute, policyNamespace))
                 {
                     nav.SetValue(value);
                 }

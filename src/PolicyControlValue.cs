@@ -253,11 +253,11 @@ namespace PolicyFramework
             { throw LocksmithValueException.CreateAndProcessValueException(InvalidValueForTypeError); }
         }
 
-        private void SetRemediationValue(RemediationType sev)
+        private void SetRemediationValue(RemediationType rem)
         {
             // Stored as lower-case text, and the getters parse it back ignoring case, so a round
             // trip returns the same member.
-            labelValue = new LabelValue(sev.ToString().ToLower(), ValueContentsType.Value, ValueTypeType.String);
+            labelValue = new LabelValue(rem.ToString().ToLower(), ValueContentsType.Value, ValueTypeType.String);
         }
 
         private void SetSeverityValue(object contents)

@@ -238,10 +238,10 @@ namespace PolicyFramework
 
             // The policy version from the types document is the value written here and returned to
             // the caller.
-            string creationDate = this.policyDefaults.CurrentPolicyVersion;
-            this.policyDoc.AddNodeValueToDoc(PolicyVersionAttribute, creationDate);
+            string policyVersion = this.policyDefaults.CurrentPolicyVersion;
+            this.policyDoc.AddNodeValueToDoc(PolicyVersionAttribute, policyVersion);
 
-            return creationDate;
+            return policyVersion;
         }
 
         /// <summary> Opens an existing policy document. </summary>
@@ -504,9 +504,9 @@ namespace PolicyFramework
         /// <summary>
         /// Creates all of the FeatureGroupUsages found in the policy types document.
         /// </summary>
-        /// <param name="refMan">The resource manager for the policy.</param>
+        /// <param name="resMan">The resource manager for the policy.</param>
         /// <returns>All of the policyFeatureGroupUsages in the policy types document.</returns>
-        public List<FeatureGroupUsage> CreateFromTypeFeatureGroupUsages(PolicyResourceManager refMan)
+        public List<FeatureGroupUsage> CreateFromTypeFeatureGroupUsages(PolicyResourceManager resMan)
         {
             var toReturn = new List<FeatureGroupUsage>();
 
@@ -517,7 +517,7 @@ namespace PolicyFramework
 
             foreach (XElement typeEl in featureGroupUsageEls)
             {
-                toReturn.Add(this.CreateFromTypeFeatureGroupUsage(typeEl.CreateNavigator(), refMan));
+                toReturn.Add(this.CreateFromTypeFeatureGroupUsage(typeEl.CreateNavigator(), resMan));
             }
 
             return toReturn;

@@ -77,9 +77,9 @@ namespace PolicyFramework
 
             // Steps run in ascending version order. No 2.1.2 to 2.1.4 step exists, so nothing is
             // changed for that range.
-            XmlMigrate210to212(policyDoc, policyBuild);
+            XmlMigrate210To212(policyDoc, policyBuild);
 
-            xmlMigrate214to215(policyDoc, policyBuild);
+            XmlMigrate214To215(policyDoc, policyBuild);
 
             // The incoming version string is returned unchanged. The steps do not write a new
             // version into the document.
@@ -94,7 +94,7 @@ namespace PolicyFramework
         /// </summary>
         /// <param name="policyDoc">Policy definition to be updated.</param>
         /// <param name="policyBuild"></param>
-        private void xmlMigrate214to215(EapXmlDocument policyDoc, XPathBuilder policyBuild)
+        private void XmlMigrate214To215(EapXmlDocument policyDoc, XPathBuilder policyBuild)
         {
             var policyDocElem = policyDoc.DocumentElement;
             if (policyDocElem == null)
@@ -297,7 +297,7 @@ namespace PolicyFramework
             UpdateValueContents("PLNewFunctionSignin", "list", policyDoc, policyNav, policyBuild);
         }
 
-        private static void XmlMigrate210to212(EapXmlDocument policyDoc, XPathBuilder policyBuild)
+        private static void XmlMigrate210To212(EapXmlDocument policyDoc, XPathBuilder policyBuild)
         {
             var policyDocElem = policyDoc.DocumentElement;
             if (policyDocElem == null)

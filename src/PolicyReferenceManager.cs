@@ -137,12 +137,12 @@ namespace PolicyFramework
         List<ItemId> GetContainerChildren(ItemId root, bool includeGroup) 
         {
             var children = new List<ItemId>();
-            var children2 = new List<ItemMetaData>();
+            var descendantMetaData = new List<ItemMetaData>();
             // Collects all descendants depth-first, each child followed by its subtree, with no
             // policy filtering.
-            GetChildMetaData(root, false, children2);
+            GetChildMetaData(root, false, descendantMetaData);
 
-            foreach (ItemMetaData idata in children2)
+            foreach (ItemMetaData idata in descendantMetaData)
             {
                 // Display items are always kept. Group items are kept only when includeGroup is
                 // true.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Linq;
 using Common;
-using La = Common.LocksmithLog;
 
 namespace PolicyFramework
 {
@@ -95,7 +94,7 @@ namespace PolicyFramework
                     // that is an error.
                     restype = PolicyResourceType.None;
                     String theErr = String.Format("{0}: {1}", InvalidPolicyResourceName, name);
-                    La.DataLogger.Debug(theErr);
+                    LocksmithLog.DataLogger.Debug(theErr);
                 }
             }
             return restype;
