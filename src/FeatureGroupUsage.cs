@@ -15,10 +15,6 @@ namespace PolicyFramework
     /// </summary>
     public class FeatureGroupUsage : PolicyResource
     {
-        /// <summary>
-        /// Feature usages take Severity, Remediation and UnsupportedBehavior from their group, so
-        /// PossibleChoices returns null rather than calling the base lookup.
-        /// </summary>
         private const string UnknownBehaviorElementError = "Unknown element in group.  policy is corrupt.";
 
         /// <summary>
@@ -62,6 +58,10 @@ namespace PolicyFramework
             isDirty = false;
         }
 
+        /// <summary>
+        /// Feature usages take Severity, Remediation and UnsupportedBehavior from their group, so
+        /// PossibleChoices returns null rather than calling the base lookup.
+        /// </summary>
         internal override ReadOnlyCollection<ChoiceValue> PossibleChoices(PolicyControlValueType type)
         {
             ReadOnlyCollection<ChoiceValue> choices = null;
